@@ -1,0 +1,7 @@
+namespace PrilaNor.BISuit.Service.ScheduleCenter
+{
+    public partial class Default
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+    }
+}

@@ -1,0 +1,26 @@
+using System;
+using Hangfire;
+using Hangfire.SqlServer;
+using Owin;
+using PrilaNor.BISuit.Service.ScheduleCenter.data;
+
+namespace PrilaNor.BISuit.Service.ScheduleCenter
+{
+    public class Startup
+    {
+        public void Configuration(IAppBuilder app)
+        {
+            var extendedOptions = new SqlServerStorageOptions()
+                {
+                    QueuePollInterval = TimeSpan.FromSeconds(10),
+                };
+            
+            // The dashboard is served under this path using the storage configured in the
+            // bootstrapper.
+            app.UseHangfireDashboard("/myHangfire", new DashboardOptions
+            {
+                DashboardTitle = "PrilaNor Background Job",
+            });
+        }
+    }
+}
