@@ -20,6 +20,7 @@ namespace PrilaNor.BISuit.Service.ScheduleCenter
             app.UseHangfireDashboard("/myHangfire", new DashboardOptions
             {
                 DashboardTitle = "PrilaNor Background Job",
+                Authorization = new[] { new clsScheduleDashboardAuthorizationFilter() },
             });
         }
     }

@@ -8,7 +8,7 @@ namespace PrilaNor.BISuit.Service.ScheduleCenter.data
     public class clsServiceInvokeForWeiXinTask : clsServiceBasicDataOpr
     {
         //ActionTask - Invoking - the call for the actual data operations
-        public void InvokeWxAppActionTask(string taskCategory, string execCaseID, string execTaskID, string taskID)
+        public void InvokeWxAppActionTask(string taskCategory, string execTaskID, string execCaseID, string taskID)
         {
             bool invokeSuccess = true;
             string errMsg = string.Empty;

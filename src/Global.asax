@@ -1,0 +1,1 @@
+<%@ Application Inherits="PrilaNor.BISuit.Service.ScheduleCenter.Global" Language="C#" %>
