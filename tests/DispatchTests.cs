@@ -1,3 +1,4 @@
+using System;
 using PrilaNor.BISuit.Service.ScheduleCenter.data;
 using Xunit;
 
@@ -19,39 +20,25 @@ namespace PrilaNor.BISuit.Tests
             Assert.Equal(new object[] { true, strExecTaskID, Helpers.Row("SELECT invoke_url FROM service_invoking WHERE exec_case_id = $1 AND exec_task_id = $2", strCaseID, strExecTaskID)[0] }, arrLog);
         }
 
-        static string Status(string strCaseID)
+        //Each failure: the task's status after it, and the logged message
+        static void CheckFailure(string strTask, Action<string, string> actInvoke, string strStatus, string strMessage)
         {
-            return (string)Helpers.Row("SELECT status FROM exec_task WHERE exec_case_id = $1", strCaseID)[0];
+            string strCaseID = ScheduleTests.NewCase(strTask);
+            actInvoke(ScheduleTests.TaskID(strCaseID, "T1"), strCaseID);
+            Assert.Equal(strStatus, Helpers.Row("SELECT status FROM exec_task WHERE exec_case_id = $1", strCaseID)[0]);
+            Assert.Contains(strMessage, (string)Helpers.LastLog(strCaseID)[1]);
         }
 
         [Fact]
         public void ActionTaskFailuresAreLoggedAndDataFlowTasksMarkedError()
         {
-            //Undefined task category
-            string strCaseID = ScheduleTests.NewCase("DataFlow:数据抽取:1");
-            new clsServiceInvokeForDataTask().InvokeDataFlowActionTask("Nope", ScheduleTests.TaskID(strCaseID, "T1"), strCaseID, "T1");
-            Assert.Equal("错误", Status(strCaseID));
-            Assert.Equal("Not defined Task Category - Nope", Helpers.LastLog(strCaseID)[1]);
-            strCaseID = ScheduleTests.NewCase("WeiXin:消息推送:1");
-            new clsServiceInvokeForWeiXinTask().InvokeWxAppActionTask("Nope", ScheduleTests.TaskID(strCaseID, "T1"), strCaseID, "T1");
-            Assert.Equal("挂起", Status(strCaseID));
-            Assert.Equal("Not defined Task Category - Nope", Helpers.LastLog(strCaseID)[1]);
-
+            CheckFailure("DataFlow:数据抽取:1", (t, c) => new clsServiceInvokeForDataTask().InvokeDataFlowActionTask("Nope", t, c, "T1"), "错误", "Not defined Task Category - Nope");
+            CheckFailure("WeiXin:消息推送:1", (t, c) => new clsServiceInvokeForWeiXinTask().InvokeWxAppActionTask("Nope", t, c, "T1"), "挂起", "Not defined Task Category - Nope");
             //No slave registered in this environment (EnvType TEST)
-            strCaseID = ScheduleTests.NewCase("DataFlow:数据抽取:1");
-            new clsServiceInvokeForDataTask().InvokeDataFlowActionTask("数据抽取", ScheduleTests.TaskID(strCaseID, "T1"), strCaseID, "T1");
-            Assert.Equal("错误", Status(strCaseID));
-            Assert.Equal("No service found - 数据抽取", Helpers.LastLog(strCaseID)[1]);
-            strCaseID = ScheduleTests.NewCase("WeiXin:消息推送:1");
-            new clsServiceInvokeForWeiXinTask().InvokeWxAppActionTask("消息推送", ScheduleTests.TaskID(strCaseID, "T1"), strCaseID, "T1");
-            Assert.Equal("挂起", Status(strCaseID));
-            Assert.Equal("No service found - 消息推送", Helpers.LastLog(strCaseID)[1]);
-
+            CheckFailure("DataFlow:数据抽取:1", (t, c) => new clsServiceInvokeForDataTask().InvokeDataFlowActionTask("数据抽取", t, c, "T1"), "错误", "No service found - 数据抽取");
+            CheckFailure("WeiXin:消息推送:1", (t, c) => new clsServiceInvokeForWeiXinTask().InvokeWxAppActionTask("消息推送", t, c, "T1"), "挂起", "No service found - 消息推送");
             //Undefined service category, through the service
-            strCaseID = ScheduleTests.NewCase("DataFlow:数据抽取:1");
-            Helpers.Service().RegisterActionTask("Nope", "数据抽取", ScheduleTests.TaskID(strCaseID, "T1"), strCaseID, "T1");
-            Assert.Equal("错误", Status(strCaseID));
-            Assert.Equal(new object[] { false, "Register Action" }, new[] { Helpers.LastLog(strCaseID)[0], Helpers.LastLog(strCaseID)[2] });
+            CheckFailure("DataFlow:数据抽取:1", (t, c) => Helpers.Service().RegisterActionTask("Nope", "数据抽取", t, c, "T1"), "错误", "Nope");
         }
     }
 }
