@@ -15,8 +15,9 @@ install() {
 database() {
     local V; V=$(ls /usr/lib/postgresql | sort -V | tail -1)
     pg_lsclusters -h | awk '{print $1,$2}' | grep -qx "$V main" || pg_createcluster "$V" main
-    pg_ctlcluster "$V" main status >/dev/null 2>&1 || pg_ctlcluster "$V" main start
-    for i in $(seq 30); do pg_isready -h 127.0.0.1 -p 5432 -q && break; sleep 1; done
+    pg_isready -q || pg_ctlcluster "$V" main start || [ $? -eq 2 ]   # 2: already running
+    for i in $(seq 30); do pg_isready -q && pg_isready -h 127.0.0.1 -q && break; sleep 1; done
+    pg_isready -q || { pg_lsclusters; tail -n 20 /var/log/postgresql/postgresql-"$V"-main.log; exit 1; }
     local SQL="runuser -u postgres -- psql -v ON_ERROR_STOP=1 -tA -c"
     [ "$($SQL "SELECT 1 FROM pg_roles WHERE rolname = 'bisuit'")" = 1 ] || $SQL "CREATE ROLE bisuit LOGIN PASSWORD 'bisuit'"
     [ "$($SQL "SELECT 1 FROM pg_database WHERE datname = 'bisuit'")" = 1 ] || $SQL "CREATE DATABASE bisuit OWNER bisuit"
