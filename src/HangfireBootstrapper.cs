@@ -1,3 +1,4 @@
+using System;
 using System.Web.Hosting;
 using Hangfire;
 using Hangfire.SqlServer;
@@ -36,8 +37,12 @@ namespace PrilaNor.BISuit.Service.ScheduleCenter
 
                 // Storage must be configured before the server is created, since the server reads
                 // the global configuration.
+                var extendedOptions = new SqlServerStorageOptions()
+                    {
+                        QueuePollInterval = TimeSpan.FromSeconds(10),
+                    };
                 GlobalConfiguration.Configuration
-                    .UseSqlServerStorage("FE_BISuit_HangFireConnectionSet");
+                    .UseSqlServerStorage("FE_BISuit_HangFireConnectionSet", extendedOptions);
 
                 _backgroundJobServer = new BackgroundJobServer();
 

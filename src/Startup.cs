@@ -10,11 +10,6 @@ namespace PrilaNor.BISuit.Service.ScheduleCenter
     {
         public void Configuration(IAppBuilder app)
         {
-            var extendedOptions = new SqlServerStorageOptions()
-                {
-                    QueuePollInterval = TimeSpan.FromSeconds(10),
-                };
-            
             // The dashboard is served under this path using the storage configured in the
             // bootstrapper.
             app.UseHangfireDashboard("/myHangfire", new DashboardOptions

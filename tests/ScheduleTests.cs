@@ -103,6 +103,11 @@ namespace PrilaNor.BISuit.Tests
             objBiz.InvokeScheduleCall("WeiXin", strOtherID);
             Assert.Null(Helpers.Row("SELECT 1 FROM exec_case WHERE schedule_id = $1", strOtherID));
             Assert.Null(Helpers.LastLog(strOtherID));
+
+            //A failed dispatch is reported though a later one of the step succeeds
+            string strCaseID = NewCase("Nope:数据抽取:1", "DataFlow:数据加载:1");
+            Helpers.Service().RegisterNextStepTask(strCaseID);
+            Assert.NotNull(Helpers.WaitFor(() => Helpers.Row("SELECT 1 FROM svc_ops_log WHERE ref_id = $1 AND action_name = 'Register Action' AND exec_task_id = '' AND NOT success", strCaseID)));
         }
 
         //Status, before status and ready list of the case after one call

@@ -264,10 +264,13 @@ namespace PrilaNor.BISuit.Service.ScheduleCenter.data
                                             string serviceCategory = arrTaskParameter[2];
                                             string taskID = arrTaskParameter[4];
 
-                                            // Each dispatch overwrites the result and message, so
-                                            // after the loop only the last entry's outcome is
-                                            // returned and logged.
-                                            invokeSuccess = RegisterActionTask(serviceCategory, taskCategory, execTaskID, execCaseID, taskID, out errMsg);
+                                            // A failed dispatch keeps the result and message, so a
+                                            // later success does not hide an earlier failure.
+                                            if (!RegisterActionTask(serviceCategory, taskCategory, execTaskID, execCaseID, taskID, out string strTaskErrMsg))
+                                            {
+                                                invokeSuccess = false;
+                                                errMsg = strTaskErrMsg;
+                                            }
 
                                         }
                                         else
