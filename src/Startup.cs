@@ -1,6 +1,4 @@
-using System;
 using Hangfire;
-using Hangfire.SqlServer;
 using Owin;
 using PrilaNor.BISuit.Service.ScheduleCenter.data;
 

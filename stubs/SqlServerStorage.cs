@@ -8,20 +8,20 @@ namespace Hangfire.SqlServer
 {
     public class SqlServerStorageOptions
     {
-        public TimeSpan QueuePollInterval { get; set; } = TimeSpan.FromSeconds(1);
+        public TimeSpan QueuePollInterval { get; set; }
     }
 
     public static class SqlServerStorageExtensions
     {
         //nameOrConnectionString: the name of a connection string in the config file, or a connection string to PostgreSQL
         public static IGlobalConfiguration<PostgreSqlStorage> UseSqlServerStorage(this IGlobalConfiguration configuration
-            , string nameOrConnectionString, SqlServerStorageOptions options = null)
+            , string nameOrConnectionString, SqlServerStorageOptions options)
         {
             string strConnection = ConfigurationManager.ConnectionStrings[nameOrConnectionString]?.ConnectionString ?? nameOrConnectionString;
             return configuration.UsePostgreSqlStorage(objBootstrap => objBootstrap.UseNpgsqlConnection(strConnection)
                 , new PostgreSqlStorageOptions
                 {
-                    QueuePollInterval = (options ?? new SqlServerStorageOptions()).QueuePollInterval,
+                    QueuePollInterval = options.QueuePollInterval,
                     //Mono's WCF leaves an ambient transaction on its threads, which jobs must not join
                     EnableTransactionScopeEnlistment = false,
                 });
