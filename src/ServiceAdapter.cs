@@ -101,10 +101,10 @@ namespace PrilaNor.BISuit.Service.ScheduleCenter
             string registerErrMsg = string.Empty;
             try
             {
-                clsServiceInvokeForScheduleTask objSchule = new clsServiceInvokeForScheduleTask();
+                clsServiceInvokeForScheduleTask objSchedule = new clsServiceInvokeForScheduleTask();
                 // Next-step resolution runs on a Hangfire worker; this call returns once the job
                 // is queued.
-                BackgroundJob.Enqueue(() => objSchule.InvokeNextStepActions(execCaseID));
+                BackgroundJob.Enqueue(() => objSchedule.InvokeNextStepActions(execCaseID));
             }
             catch (Exception ex)
             {

@@ -51,7 +51,7 @@ namespace PrilaNor.BISuit.Service.ScheduleCenter.data
                         // does not throw, and an exception here fails the Hangfire job.
                         svcChannel.InvokeDataFlowTask(taskCategory, execCaseID, execTaskID, taskID);
 
-                        invokeSuccess = this.Register_Service_Invokeing_Item(slaveServiceURI, serviceInvokeURL, execCaseID, execTaskID, ref errMsg);
+                        invokeSuccess = this.Register_Service_Invoking_Item(slaveServiceURI, serviceInvokeURL, execCaseID, execTaskID, ref errMsg);
                     }
                     #endregion
                 }

@@ -81,7 +81,7 @@ namespace PrilaNor.BISuit.Service.ScheduleCenter.data
                     // Only data-flow schedules start an execution case; other defined categories
                     // do nothing and count as success.
                     if (typServiceCategory == enuServiceCategory.DataFlow)
-                        invokeSuccess = this.InitateExecutionCase(scheduleID, out errMsg);
+                        invokeSuccess = this.InitiateExecutionCase(scheduleID, out errMsg);
                 }
 
             }
@@ -146,7 +146,7 @@ namespace PrilaNor.BISuit.Service.ScheduleCenter.data
 
         #region ***Private Methods
 
-        private bool InitateExecutionCase(string scheduleID, out string errMsg)
+        private bool InitiateExecutionCase(string scheduleID, out string errMsg)
         {
             bool invokeSuccess = true;
             errMsg = string.Empty;

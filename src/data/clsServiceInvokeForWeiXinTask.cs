@@ -42,7 +42,7 @@ namespace PrilaNor.BISuit.Service.ScheduleCenter.data
                         // Hangfire job fails and no log entry is written.
                         svcChannel.InvokeWxAppService(taskCategory, execCaseID, execTaskID, taskID);
 
-                        invokeSuccess = this.Register_Service_Invokeing_Item(slaveServiceURI, serviceInvokeURL, execCaseID, execTaskID, ref errMsg);
+                        invokeSuccess = this.Register_Service_Invoking_Item(slaveServiceURI, serviceInvokeURL, execCaseID, execTaskID, ref errMsg);
                     }
                     #endregion
                 }

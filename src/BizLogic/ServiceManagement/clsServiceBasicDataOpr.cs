@@ -43,7 +43,7 @@ namespace PrilaNor.BISuit.BizLogic.ServiceManagement
             return (string)arrRow[0];
         }
 
-        public bool Register_Service_Invokeing_Item(string slaveServiceURI, string serviceInvokeURL, string execCaseID, string execTaskID, ref string errMsg)
+        public bool Register_Service_Invoking_Item(string slaveServiceURI, string serviceInvokeURL, string execCaseID, string execTaskID, ref string errMsg)
         {
             try
             {
