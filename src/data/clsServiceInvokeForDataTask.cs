@@ -27,7 +27,6 @@ namespace PrilaNor.BISuit.Service.ScheduleCenter.data
             }
             else
             {
-                enuTaskCategory_DataFlow typTaskCategory = (enuTaskCategory_DataFlow)Enum.Parse(typeof(enuTaskCategory_DataFlow), taskCategory);
                 // Looks up a slave data-flow service for this category and environment; the invoke
                 // URL comes back through the ref argument.
                 slaveServiceURI = this.Get_Slave_Service(enuServiceCategory.DataFlow.ToString()
